@@ -21,8 +21,8 @@ namespace dbrepair
 		{
 			try
 			{
-	if (Process.GetProcessesByName ("hurricaneserver").Length!=0)
-	{
+				if (Process.GetProcessesByName ("hurricaneserver").Length!=0)
+				{
 					Console.WriteLine("\r\n * The hurricane process must be shutdown before running this tool. * \r\n");
 					return true;
 				}
@@ -145,7 +145,7 @@ namespace dbrepair
 						Console.WriteLine("Finished.");
 						break;
 					}
-                    case "-r":
+					case "-r":
 						FbValidation validationSvc = new FbValidation();
 						validationSvc.ConnectionString = sConnString;
 						// Quick repair marks bad items without the Full flag, so it does less than
