@@ -115,7 +115,7 @@ namespace dbrepair
 
 						// Statements run in list order on one connection, printing a dot
 						// before each.
-						foreach(string query in queryList.ToArray(typeof(string))) {
+						foreach(string query in queryList) {
 							using (FbCommand cmd = new FbCommand(query, conn)) {
 								Console.Write(".");
 								cmd.ExecuteNonQuery();
