@@ -132,7 +132,7 @@ namespace dbrepair
 					Console.WriteLine("Writing new database file.\r\n" );
 					FbRestore rest = new FbRestore();
 					rest.ConnectionString = sConnString;
-					rest.ServiceOutput +=new EventHandler<ServiceOutputEventArgs>(validationSvc_ServiceOutput);
+					rest.ServiceOutput +=new EventHandler<ServiceOutputEventArgs>(service_ServiceOutput);
 					rest.BackupFiles.Add(new FbBackupFile(sBackupPath, (int)fi.Length));
 					// Create|Replace overwrites the database named in the connection string
 					// with the backup's contents.
@@ -149,14 +149,14 @@ namespace dbrepair
 					// Quick repair marks bad items without the Full flag, so it does less than
 					// "-v" or "-R".
 					validationSvc.Options = FbValidationFlags.MendDatabase | FbValidationFlags.IgnoreChecksum;
-					validationSvc.ServiceOutput +=new EventHandler<ServiceOutputEventArgs>(validationSvc_ServiceOutput);
+					validationSvc.ServiceOutput +=new EventHandler<ServiceOutputEventArgs>(service_ServiceOutput);
 					validationSvc.Execute();
 					break;
 				case "-v":
 					FbValidation validationSvcV = new FbValidation();
 					validationSvcV.ConnectionString = sConnString;
 					validationSvcV.Options = FbValidationFlags.ValidateDatabase | FbValidationFlags.IgnoreChecksum | FbValidationFlags.Full;
-					validationSvcV.ServiceOutput +=new EventHandler<ServiceOutputEventArgs>(validationSvc_ServiceOutput);
+					validationSvcV.ServiceOutput +=new EventHandler<ServiceOutputEventArgs>(service_ServiceOutput);
 					validationSvcV.Execute();
 					break;
 				case "-R":
@@ -169,7 +169,7 @@ namespace dbrepair
 						FbValidation validationSvcR = new FbValidation();
 						validationSvcR.ConnectionString = sConnString;
 						validationSvcR.Options = FbValidationFlags.MendDatabase | FbValidationFlags.IgnoreChecksum | FbValidationFlags.Full;
-						validationSvcR.ServiceOutput +=new EventHandler<ServiceOutputEventArgs>(validationSvc_ServiceOutput);
+						validationSvcR.ServiceOutput +=new EventHandler<ServiceOutputEventArgs>(service_ServiceOutput);
 						// A failed mend is only printed, so the backup and restore still run
 						// on a database the validation could not fix.
 						try
@@ -192,7 +192,7 @@ namespace dbrepair
 						FbBackup backupSvc = new FbBackup();
 						backupSvc.ConnectionString = sConnString;
 						backupSvc.BackupFiles.Add(new FbBackupFile(sBackupPath, 2048));
-						backupSvc.ServiceOutput += new EventHandler<ServiceOutputEventArgs>(validationSvc_ServiceOutput);
+						backupSvc.ServiceOutput += new EventHandler<ServiceOutputEventArgs>(service_ServiceOutput);
 						backupSvc.Options = FbBackupFlags.IgnoreLimbo;
 						Console.Write("Backing up..");
 						backupSvc.Execute();
@@ -222,7 +222,7 @@ namespace dbrepair
 						Console.WriteLine("Writing new database file.\r\n" );
 						FbRestore rest = new FbRestore();
 						rest.ConnectionString = sConnString;
-						rest.ServiceOutput +=new EventHandler<ServiceOutputEventArgs>(validationSvc_ServiceOutput);
+						rest.ServiceOutput +=new EventHandler<ServiceOutputEventArgs>(service_ServiceOutput);
 						rest.BackupFiles.Add(new FbBackupFile(sBackupPath, (int)fi.Length));
 						rest.Options = FbRestoreFlags.Create | FbRestoreFlags.Replace;
 						rest.Verbose = true;
@@ -259,7 +259,7 @@ namespace dbrepair
 		/// Shared handler that echoes every service message from validation, backup and restore to
 		/// the console.
 		/// </summary>
-		static void validationSvc_ServiceOutput(object sender, ServiceOutputEventArgs e)
+		static void service_ServiceOutput(object sender, ServiceOutputEventArgs e)
 		{
 			Console.WriteLine(e.Message);
 		}
